@@ -191,14 +191,14 @@ public class CloudServer : MonoBehaviour {
 
 		LoadGameOnServer(Login, out NumItem,out QuantityOfItems,out Life ,out Hungry,out PlayerPosX,out PlayerPosY,out PlayerPosZ,out GoldCoins,out ID);
 		
-		GetComponent<NetworkView>().RPC("GetInventoryFromServer", sender,Inventory.GetBytes(NumItem),Inventory.GetBytes(QuantityOfItems),Life,Hungry,
+		GetComponent<NetworkView>().RPC("GetInventoryFromServer", sender,GetBytes(NumItem),GetBytes(QuantityOfItems),Life,Hungry,
 		                                PlayerPosX,PlayerPosY,PlayerPosZ,GoldCoins,ID );
 	}
 	[RPC]
 	public void SetLobbyInventory(NetworkPlayer sender,string Login,byte[] NumItem, byte[] QuantityOfItems, float Life, float Hungry, float PlayerPosX, float PlayerPosY, float PlayerPosZ, int GoldCoins, string ID)
 	{
 		Debug.LogError("Set Inventory "+GoldCoins);
-		SaveGameOnServer(Login, Inventory.GetList(NumItem),Inventory.GetList(QuantityOfItems),Life ,Hungry,PlayerPosX,PlayerPosY,PlayerPosZ,GoldCoins,ID);
+		SaveGameOnServer(Login, GetList(NumItem),GetList(QuantityOfItems),Life ,Hungry,PlayerPosX,PlayerPosY,PlayerPosZ,GoldCoins,ID);
 	}
 	
 	
