@@ -23,10 +23,9 @@ public static class Host
 			object[] args = null;
 			try
 			{
-				ParameterInfo[] parameters = method.GetParameters();
-				if(parameters.Length == words.Length - 1)
+				if(method != null && method.GetParameters().Length == words.Length - 1)
 				{
-					args = parameters.Select((parameter, i) => Parse(words[i + 1], parameter.ParameterType)).ToArray();
+					args = method.GetParameters().Select((parameter, i) => Parse(words[i + 1], parameter.ParameterType)).ToArray();
 				}
 			}
 			catch(Exception)
