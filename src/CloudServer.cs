@@ -7,6 +7,8 @@ using System.Linq;
 using System;
 
 public class CloudServer : MonoBehaviour {
+	// The login each player has registered or logged in as.
+	Dictionary<NetworkPlayer, string> LoggedIn = new Dictionary<NetworkPlayer, string>();
 	// Use this for initialization
 	void Start () {
 
@@ -20,6 +22,7 @@ public class CloudServer : MonoBehaviour {
 	private void OnPlayerDisconnected(NetworkPlayer player)
 	{
 		Debug.LogError ("Player "+player+" is AWAY!");
+		LoggedIn.Remove(player);
 		
 		Network.RemoveRPCs(player);
 		Network.DestroyPlayerObjects(player);
@@ -132,6 +135,7 @@ public class CloudServer : MonoBehaviour {
 		
 		
 		
+		LoggedIn[sender] = Login;
 		GetComponent<NetworkView>().RPC("AutorizationRegisterSucess", sender);
 		Debug.LogError("Autorization "+Login+" sucess");
 	}
@@ -170,12 +174,17 @@ public class CloudServer : MonoBehaviour {
 		
 		BinarySaver.Save(us, Application.persistentDataPath + "/ClUser/" + Login+"_L");
 		
+		LoggedIn[sender] = Login;
 		GetComponent<NetworkView>().RPC("AutorizationRegisterSucess", sender);
 	}
 	
 	[RPC]
 	public void GetLobbyInventory(NetworkPlayer sender,string Login)
 	{
+		if(!IsLoggedIn(sender, Login))
+		{
+			return;
+		}
 		
 		
 		List<ushort> NumItem = new List<ushort>();
@@ -197,6 +206,10 @@ public class CloudServer : MonoBehaviour {
 	[RPC]
 	public void SetLobbyInventory(NetworkPlayer sender,string Login,byte[] NumItem, byte[] QuantityOfItems, float Life, float Hungry, float PlayerPosX, float PlayerPosY, float PlayerPosZ, int GoldCoins, string ID)
 	{
+		if(!IsLoggedIn(sender, Login))
+		{
+			return;
+		}
 		Debug.LogError("Set Inventory "+GoldCoins);
 		SaveGameOnServer(Login, GetList(NumItem),GetList(QuantityOfItems),Life ,Hungry,PlayerPosX,PlayerPosY,PlayerPosZ,GoldCoins,ID);
 	}
@@ -317,7 +330,7 @@ public class CloudServer : MonoBehaviour {
 	[RPC]
 	public void SaveToCloudItself(NetworkPlayer sender,string username, byte[] AllItems)
 	{
-		if(!IsPlainFileName(username))
+		if(!IsPlainFileName(username) || !IsLoggedIn(sender, username))
 		{
 			return;
 		}
@@ -332,7 +345,7 @@ public class CloudServer : MonoBehaviour {
 	[RPC]
 	public void LoadFromCloudItself(NetworkPlayer sender,string username, byte[] AllItems)
 	{
-		if(!IsPlainFileName(username))
+		if(!IsPlainFileName(username) || !IsLoggedIn(sender, username))
 		{
 			return;
 		}
@@ -357,6 +370,12 @@ public class CloudServer : MonoBehaviour {
 			GetComponent<NetworkView>().RPC("LoadInventoryFromCloud",sender ,items);
 		}
 		
+	}
+	
+	private bool IsLoggedIn(NetworkPlayer sender, string Login)
+	{
+		string name;
+		return LoggedIn.TryGetValue(sender, out name) && name == Login;
 	}
 	
 	private static bool IsPlainFileName(string name)

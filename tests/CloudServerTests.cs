@@ -16,6 +16,7 @@ public class CloudServerTests : IDisposable
 	readonly StringWriter output = new StringWriter();
 	readonly StringWriter log = new StringWriter();
 	readonly NetworkPlayer player = new NetworkPlayer(1);
+	readonly NetworkPlayer other = new NetworkPlayer(2);
 	readonly CloudServer server;
 
 	public CloudServerTests()
@@ -50,7 +51,10 @@ public class CloudServerTests : IDisposable
 	{
 		BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
 		typeof(CloudServer).GetMethod("OnPlayerConnected", flags).Invoke(server, new object[] { player });
+		server.RegisterNew(player, "bob", Secret1);
 		typeof(CloudServer).GetMethod("OnPlayerDisconnected", flags).Invoke(server, new object[] { player });
+		server.GetLobbyInventory(player, "bob");
+		Assert.Equal(new[] { "RPC AutorizationRegisterSucess 1" }, Sent());
 		string[] lines = log.ToString().Split(Environment.NewLine);
 		Assert.Equal("Ping player 1 : 0 ms", lines[0]);
 		Assert.Equal("Player 1 is AWAY!", lines[1]);
@@ -101,6 +105,8 @@ public class CloudServerTests : IDisposable
 	[Fact]
 	public void LobbyProgressStartsWithDefaultsAndKeepsWhatIsSet()
 	{
+		server.RegisterNew(player, "bob", Secret1);
+		Sent();
 		server.GetLobbyInventory(player, "bob");
 		Assert.True(File.Exists(Data("Users/bob")));
 		Assert.Equal(new[] { "RPC GetInventoryFromServer 1 AAAAAA== AAAAAA== 100 100 0 40 0 0 " }, Sent());
@@ -110,16 +116,29 @@ public class CloudServerTests : IDisposable
 		server.SetLobbyInventory(player, "bob", items, quantities, 50.5f, 20, 1.5f, 2, 3, 42, "id9");
 		server.GetLobbyInventory(player, "bob");
 		Assert.Equal(new[] { "RPC GetInventoryFromServer 1 " + Convert.ToBase64String(items) + " " + Convert.ToBase64String(quantities) + " 50.5 20 1.5 2 3 42 id9" }, Sent());
+
+		// Another player gets and sets bob's progress only once logged in as bob.
+		server.SetLobbyInventory(other, "bob", quantities, items, 1, 1, 0, 0, 0, 99999, "x");
+		server.GetLobbyInventory(other, "bob");
+		server.AutorizeRegister(other, "bob", Secret2);
+		server.GetLobbyInventory(other, "bob");
+		server.AutorizeRegister(other, "bob", Secret1);
+		server.GetLobbyInventory(other, "bob");
+		Assert.Equal(new[] { "RPC AutorizationFaled 2 Wrong username or password", "RPC AutorizationRegisterSucess 2", "RPC GetInventoryFromServer 2 " + Convert.ToBase64String(items) + " " + Convert.ToBase64String(quantities) + " 50.5 20 1.5 2 3 42 id9" }, Sent());
 	}
 
 	[Fact]
 	public void CloudItemsAnswerWhatWasSaved()
 	{
+		server.RegisterNew(player, "bob", Secret1);
+		Sent();
 		server.LoadFromCloudItself(player, "bob", new byte[] { 1, 2 });
 		Assert.Empty(Sent());
 		Assert.True(File.Exists(Data("Users/bob_I")));
 
 		server.SaveToCloudItself(player, "bob", new byte[] { 3, 4 });
+		server.SaveToCloudItself(other, "bob", new byte[] { 9 });
+		server.LoadFromCloudItself(other, "bob", new byte[] { 9 });
 		server.LoadFromCloudItself(player, "bob", new byte[] { 9 });
 		Assert.Equal(new[] { "RPC LoadInventoryFromCloud 1 AwQ=" }, Sent());
 	}
