@@ -46,7 +46,7 @@ public class CloudServer : MonoBehaviour {
 			{
 				byte[] info =  File.ReadAllBytes(file);			
 				FileInfo fi = new FileInfo(file);
-				GetComponent<NetworkView>().RPC("WriteMap", sender, fi.Directory.Name as string,fi.Name as string, info);
+				GetComponent<NetworkView>().RPC("WriteMap", sender, fi.Directory.Name,fi.Name, info);
 			}
 		}
 	}
@@ -56,7 +56,7 @@ public class CloudServer : MonoBehaviour {
 		string passw =  string.Empty;
 		if(!IsPlainFileName(Login))
 		{
-			GetComponent<NetworkView>().RPC("ChangePasswordFail", sender,"Wrong username or old password" as string);
+			GetComponent<NetworkView>().RPC("ChangePasswordFail", sender,"Wrong username or old password");
 			return;
 		}
 		
@@ -65,7 +65,7 @@ public class CloudServer : MonoBehaviour {
 		{
 			
 			
-			GetComponent<NetworkView>().RPC("ChangePasswordFail", sender,"Wrong username or old password" as string);
+			GetComponent<NetworkView>().RPC("ChangePasswordFail", sender,"Wrong username or old password");
 			return;
 		}
 		
@@ -81,7 +81,7 @@ public class CloudServer : MonoBehaviour {
 		
 		if(passw != OldPassw)
 		{
-			GetComponent<NetworkView>().RPC("ChangePasswordFail", sender,"Wrong username or old password" as string);
+			GetComponent<NetworkView>().RPC("ChangePasswordFail", sender,"Wrong username or old password");
 			return;
 		}
 		
@@ -91,7 +91,7 @@ public class CloudServer : MonoBehaviour {
 		Hashtable us = new Hashtable();
 		
 		us.Clear();
-		us.Add("PW",(string)NewPassw);
+		us.Add("PW",NewPassw);
 		
 		BinarySaver.Save(us, Application.persistentDataPath + "/ClUser/" + Login+"_L");
 		Debug.LogError("Change passw "+Login+" sucess");
@@ -103,7 +103,7 @@ public class CloudServer : MonoBehaviour {
 		string mypassw =  string.Empty;
 		if(!IsPlainFileName(Login))
 		{
-			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password" as string);
+			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password");
 			return;
 		}
 		
@@ -112,7 +112,7 @@ public class CloudServer : MonoBehaviour {
 		{
 			
 			
-			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password" as string);
+			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password");
 			return;
 		}
 		
@@ -129,7 +129,7 @@ public class CloudServer : MonoBehaviour {
 		
 		if(mypassw != Passw)
 		{
-			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password" as string);
+			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password");
 			return;
 		}
 		
@@ -145,7 +145,7 @@ public class CloudServer : MonoBehaviour {
 	{
 		if(!IsPlainFileName(Login))
 		{
-			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password" as string);
+			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Wrong username or password");
 			return;
 		}
 		if(!Directory.Exists(Application.persistentDataPath + "/ClUser/"))
@@ -159,7 +159,7 @@ public class CloudServer : MonoBehaviour {
 		if(  hashtableLoaded != null)
 		{
 			
-			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Username already used" as string);
+			GetComponent<NetworkView>().RPC("AutorizationFaled", sender,"Username already used");
 			return;
 		}
 		
@@ -170,7 +170,7 @@ public class CloudServer : MonoBehaviour {
 		Hashtable us = new Hashtable();
 		
 		us.Clear();
-		us.Add("PW",(string)Passw);
+		us.Add("PW",Passw);
 		
 		BinarySaver.Save(us, Application.persistentDataPath + "/ClUser/" + Login+"_L");
 		
@@ -236,14 +236,14 @@ public class CloudServer : MonoBehaviour {
 		Hashtable us = new Hashtable();
 		
 		us.Clear();
-		us.Add("Life",(float)Life);
-		us.Add("Hungry",(float)Hungry);
-		us.Add("Gold",(int)GoldCoins);
-		us.Add("ID",(string)ID);
+		us.Add("Life",Life);
+		us.Add("Hungry",Hungry);
+		us.Add("Gold",GoldCoins);
+		us.Add("ID",ID);
 		
-		us.Add("PosX",(float)PlayerPosX);
-		us.Add("PosY",(float)PlayerPosY);
-		us.Add("PosZ",(float)PlayerPosZ);
+		us.Add("PosX",PlayerPosX);
+		us.Add("PosY",PlayerPosY);
+		us.Add("PosZ",PlayerPosZ);
 		us.Add("Bytes",GetBytes(NumItem));
 		us.Add("Bytes2",GetBytes(QuantityOfItems));
 		
