@@ -227,7 +227,6 @@ public class CloudServer : MonoBehaviour {
 			Directory.CreateDirectory(Application.persistentDataPath + "/Users/");
 		}
 		
-		bool Save = false;
 		
 		
 
@@ -251,16 +250,14 @@ public class CloudServer : MonoBehaviour {
 		
 		
 		
-		Save = true;
 		
 		
-		return Save;
+		return true;
 	}
 	
 	public bool LoadGameOnServer( string username, out List<ushort> NumItem, out List<ushort> QuantityOfItems, out float Life, out float Hungry, 
 	                                 out float PlayerPosX, out float PlayerPosY, out float PlayerPosZ, out int GoldCoins, out string ID)
 	{
-		bool Load = false;
 		NumItem = new List<ushort>();
 		QuantityOfItems = new List<ushort>();
 		Life = 100;
@@ -272,7 +269,7 @@ public class CloudServer : MonoBehaviour {
 		PlayerPosZ = 0;
 		if(!IsPlainFileName(username))
 		{
-			return Load;
+			return false;
 		}
 		
 		Hashtable hashtableLoaded = BinarySaver.Load(Application.persistentDataPath + "/Users/" + username) as Hashtable;
@@ -280,8 +277,7 @@ public class CloudServer : MonoBehaviour {
 		if(hashtableLoaded == null)
 		{
 			SaveGameOnServer(username,NumItem,QuantityOfItems,Life,Hungry,PlayerPosX,PlayerPosY,PlayerPosZ,GoldCoins,ID);
-			Load = true;
-			return Load;
+			return true;
 		}
 		
 		if(hashtableLoaded.ContainsKey("Life"))
@@ -324,8 +320,7 @@ public class CloudServer : MonoBehaviour {
 		
 		
 		
-		Load = true;
-		return Load;
+		return true;
 	}
 	[RPC]
 	public void SaveToCloudItself(NetworkPlayer sender,string username, byte[] AllItems)
