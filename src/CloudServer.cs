@@ -88,12 +88,12 @@ public class CloudServer : MonoBehaviour {
 		GetComponent<NetworkView>().RPC("ChangePasswordSucess", sender);
 		
 		
-		Hashtable us = new Hashtable();
+		Hashtable hashtableToSave = new Hashtable();
 		
-		us.Clear();
-		us.Add("PW",NewPassw);
+		hashtableToSave.Clear();
+		hashtableToSave.Add("PW",NewPassw);
 		
-		BinarySaver.Save(us, Application.persistentDataPath + "/ClUser/" + Login+"_L");
+		BinarySaver.Save(hashtableToSave, Application.persistentDataPath + "/ClUser/" + Login+"_L");
 		Debug.LogError("Change passw "+Login+" sucess");
 	}
 	
@@ -167,12 +167,12 @@ public class CloudServer : MonoBehaviour {
 		
 		
 		
-		Hashtable us = new Hashtable();
+		Hashtable hashtableToSave = new Hashtable();
 		
-		us.Clear();
-		us.Add("PW",Passw);
+		hashtableToSave.Clear();
+		hashtableToSave.Add("PW",Passw);
 		
-		BinarySaver.Save(us, Application.persistentDataPath + "/ClUser/" + Login+"_L");
+		BinarySaver.Save(hashtableToSave, Application.persistentDataPath + "/ClUser/" + Login+"_L");
 		
 		LoggedIn[sender] = Login;
 		GetComponent<NetworkView>().RPC("AutorizationRegisterSucess", sender);
@@ -232,21 +232,21 @@ public class CloudServer : MonoBehaviour {
 
 		
 		
-		Hashtable us = new Hashtable();
+		Hashtable hashtableToSave = new Hashtable();
 		
-		us.Clear();
-		us.Add("Life",Life);
-		us.Add("Hungry",Hungry);
-		us.Add("Gold",GoldCoins);
-		us.Add("ID",ID);
+		hashtableToSave.Clear();
+		hashtableToSave.Add("Life",Life);
+		hashtableToSave.Add("Hungry",Hungry);
+		hashtableToSave.Add("Gold",GoldCoins);
+		hashtableToSave.Add("ID",ID);
 		
-		us.Add("PosX",PlayerPosX);
-		us.Add("PosY",PlayerPosY);
-		us.Add("PosZ",PlayerPosZ);
-		us.Add("Bytes",GetBytes(NumItem));
-		us.Add("Bytes2",GetBytes(QuantityOfItems));
+		hashtableToSave.Add("PosX",PlayerPosX);
+		hashtableToSave.Add("PosY",PlayerPosY);
+		hashtableToSave.Add("PosZ",PlayerPosZ);
+		hashtableToSave.Add("Bytes",GetBytes(NumItem));
+		hashtableToSave.Add("Bytes2",GetBytes(QuantityOfItems));
 		
-		BinarySaver.Save(us, Application.persistentDataPath + "/Users/" + username);
+		BinarySaver.Save(hashtableToSave, Application.persistentDataPath + "/Users/" + username);
 		
 		
 		
@@ -330,11 +330,11 @@ public class CloudServer : MonoBehaviour {
 			return;
 		}
 		Debug.LogError("Save info "+username+" to DISK");
-		Hashtable us = new Hashtable();
+		Hashtable hashtableToSave = new Hashtable();
 		
-		us.Clear();
-		us.Add("Bytes2",AllItems);
-		BinarySaver.Save(us, Application.persistentDataPath + "/Users/" + username+"_I");
+		hashtableToSave.Clear();
+		hashtableToSave.Add("Bytes2",AllItems);
+		BinarySaver.Save(hashtableToSave, Application.persistentDataPath + "/Users/" + username+"_I");
 		
 	}
 	[RPC]
@@ -349,11 +349,11 @@ public class CloudServer : MonoBehaviour {
 		if(hashtableLoaded == null)
 		{
 
-			Hashtable us = new Hashtable();
+			Hashtable hashtableToSave = new Hashtable();
 			
-			us.Clear();
-			us.Add("Bytes2",AllItems);
-			BinarySaver.Save(us, Application.persistentDataPath + "/Users/" + username+"_I");
+			hashtableToSave.Clear();
+			hashtableToSave.Add("Bytes2",AllItems);
+			BinarySaver.Save(hashtableToSave, Application.persistentDataPath + "/Users/" + username+"_I");
 			Debug.LogError("No user "+username+".Create inventory");
 			return ;
 		}
