@@ -36,11 +36,11 @@ public class CloudServer : MonoBehaviour {
 			Directory.CreateDirectory(Application.persistentDataPath + "/Maps/");
 		}
 		
-		string[] Dires = Directory.GetDirectories(Application.persistentDataPath + "/Maps/");
+		string[] Dirs = Directory.GetDirectories(Application.persistentDataPath + "/Maps/");
 		
-		foreach(var name in Dires)
+		foreach(var dir in Dirs)
 		{
-			var Files = Directory.GetFiles(name);
+			var Files = Directory.GetFiles(dir);
 			
 			foreach(var file in Files)
 			{
@@ -382,19 +382,19 @@ public class CloudServer : MonoBehaviour {
 		return name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && name.IndexOf('/') < 0 && name.IndexOf('\\') < 0;
 	}
 	
-	public static byte[] GetBytes(List<ushort> str)
+	public static byte[] GetBytes(List<ushort> list)
 	{
 		
 		MemoryStream ms = new MemoryStream();
 		BinaryWriter bw = new BinaryWriter(ms);
-		if(str == null)
+		if(list == null)
 		{
 			bw.Write(-1);
 		}
 		else
 		{
-			bw.Write(str.Count);
-			foreach(var value in str)
+			bw.Write(list.Count);
+			foreach(var value in list)
 			{
 				bw.Write(value);
 			}
